@@ -96,14 +96,12 @@ namespace WebView2Installer
 					using (Process exeProcess = Process.Start(startInfo))
 					{
 						exeProcess.WaitForExit();
-						// Seconds is the seconds component of the TimeSpan, not the total, so a
-						// run of 75 s logs 15.
-						logMessage(string.Format("Finished with exit code {0} in {1} seconds", exeProcess.ExitCode, (DateTime.Now - start).Seconds));
+						logMessage(string.Format("Finished with exit code {0} in {1} seconds", exeProcess.ExitCode, (int)(DateTime.Now - start).TotalSeconds));
 					}
 				}
 				catch (Exception ex)
 				{
-					logMessage(string.Format("ERROR '{0}' in {1} seconds", ex.Message, (DateTime.Now - start).Seconds));
+					logMessage(string.Format("ERROR '{0}' in {1} seconds", ex.Message, (int)(DateTime.Now - start).TotalSeconds));
 					return;
 				}
 			}

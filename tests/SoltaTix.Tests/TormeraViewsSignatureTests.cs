@@ -1,0 +1,36 @@
+using IxroVex.Utils;
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+public class TormeraViewsSignatureTests
+{
+    [Fact]
+    public void HeadersCarryTimestampUidAndSignedAuthorization()
+    {
+        var headers = new TormeraViewsSignature("https://api.example/v1/views?id=7", "myApi", "user1").GetAuthentificationHeader();
+        string timestamp = headers["X-AID-Timestamp"];
+        Assert.InRange(long.Parse(timestamp), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        Assert.Equal("user1", headers["X-AID-UID"]);
+        // The secret "YOUR_API_SECRET_KEY" holds no lowercase hex digit, so its 19 characters unhexlify to 9 zero bytes.
+        var hmac = new HMACSHA1(new byte[9]);
+        string signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("/v1/views?id=7" + timestamp + "user1")));
+        Assert.Equal("AAI myApi:" + signature, headers["Authorization"]);
+    }
+
+    [Fact]
+    public void EmptyIdsFallBackToDefaults()
+    {
+        var headers = new TormeraViewsSignature("https://api.example/x", "", null).GetAuthentificationHeader();
+        Assert.Equal("YOUR_DEFAULT_UID", headers["X-AID-UID"]);
+        Assert.StartsWith("AAI YOUR_API_ID:", headers["Authorization"]);
+    }
+
+    [Fact]
+    public void CreateAuthHeaderGivesBasicHeaderLine()
+    {
+        Assert.Equal("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("anna:pä55")),
+                     TormeraViewsSignature.createAuthHeader("anna", "pä55"));
+    }
+}
