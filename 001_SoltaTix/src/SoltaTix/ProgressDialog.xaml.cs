@@ -63,14 +63,14 @@ namespace SoltaTix
 
             // The percentages must rise in step order; each one is the bar value shown while that
             // step runs, e.g. 85 during the MSI run and 100 at finish.
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.downloadInstallerMsiArchive, 20, getStringResource("String_ProgressStep_DownloadSetupArchive"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.unpackInstallerMsiArchive, 30, getStringResource("String_ProgressStep_UnpackSetupArchive"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.updateInstallerProperties, 33, getStringResource("String_ProgressStep_UpdatePropertiesFromMsi"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.installDotNetIfNeeded, 40, getStringResource("String_ProgressStep_InstallDotNet"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.installVDRedistributableIfNeeded, 42, getStringResource("String_ProgressStep_InstallVCRedist"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.installVS2012RedistributableIfNeeded, 45, getStringResource("String_ProgressStep_InstallVCRedist"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.runMsiInstallation, 85, getStringResource("String_ProgressStep_RunMSI"));
-            installerSteps.setStepDisplayTextAndProgress(InstallStep.finishInstallation, 100, getStringResource("String_ProgressStep_StartTormera"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.DownloadSetupArchive, 20, getStringResource("String_ProgressStep_DownloadSetupArchive"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.ExtractSetupArchive, 30, getStringResource("String_ProgressStep_UnpackSetupArchive"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.UpdateMsiFile, 33, getStringResource("String_ProgressStep_UpdatePropertiesFromMsi"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.InstallDotNet, 40, getStringResource("String_ProgressStep_InstallDotNet"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.InstallVCx86, 42, getStringResource("String_ProgressStep_InstallVCRedist"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.InstallVCx64, 45, getStringResource("String_ProgressStep_InstallVCRedist"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.RunTormeraMsi, 85, getStringResource("String_ProgressStep_RunMSI"));
+            installerSteps.setStepDisplayTextAndProgress(InstallStep.StartTormeraPlayer, 100, getStringResource("String_ProgressStep_StartTormera"));
         }
 
         public string getStringResource(string key)

@@ -3,13 +3,14 @@ namespace SyvoRix {
     /// Members are declared in execution order; inserting one shifts later numeric values.
     /// </summary>
     public enum InstallStep {
-        Begin,
+        Idle,
         DownloadSetupArchive,
-        UnpackSetupArchive,
-        UpdatePropertiesFromMsi,
+        ExtractSetupArchive,
+        UpdateMsiFile,
         InstallDotNet,
-        InstallVCRedist,
-        RunMSI,
-        StartTormera
+        InstallVCx86,
+        InstallVCx64,
+        RunTormeraMsi,
+        StartTormeraPlayer
     }
 }
