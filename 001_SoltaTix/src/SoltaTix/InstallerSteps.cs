@@ -631,6 +631,7 @@ namespace SoltaTix
             }
 
             writeInstallPathInRegistryForEllemex();
+            RSRegistryKeyFixer.applyWriteAccessForEveryoneinHklm(_RSRegistryBaseFolder);
             writeSoltaTixSettingsInRegistry();
         }
 

@@ -1,5 +1,4 @@
 using SyvoRix;
-using BaseServices;
 using log4net;
 using Microsoft.Win32;
 using System;

@@ -1,0 +1,7 @@
+namespace SoltaTix
+{
+    public interface ILoggingAPI
+    {
+        void reportError(string message);
+    }
+}
