@@ -3,7 +3,7 @@
  * database and its tables are read through Debian's libmsi, and an installation puts the package's files into
  * INSTALLDIR through msiextract. Failures come back as Windows Installer's return codes and, where Windows
  * Installer would show one, as an error message to the external UI handler. Strings are UTF-16, as msi.dll's W
- * functions take them. */
+ * functions take them; in paths, backslashes become slashes. */
 #include <libmsi.h>
 #include <glib.h>
 #include <glib/gstdio.h>
@@ -43,6 +43,13 @@ static gchar *utf8(const gunichar2 *s)
     return s ? g_utf16_to_utf8(s, -1, NULL, NULL, NULL) : NULL;
 }
 
+/* A Windows path as this system writes it: backslashes become slashes. */
+static gchar *path_utf8(const gunichar2 *s)
+{
+    gchar *path = utf8(s);
+    return path ? g_strdelimit(path, "\\", '/') : NULL;
+}
+
 unsigned int MsiCloseHandle(MSIHANDLE h)
 {
     gpointer object = get_handle(h);
@@ -55,7 +62,7 @@ unsigned int MsiCloseHandle(MSIHANDLE h)
 
 unsigned int MsiOpenDatabaseW(const gunichar2 *path, const gunichar2 *persist, MSIHANDLE *database)
 {
-    gchar *file = utf8(path);
+    gchar *file = path_utf8(path);
     LibmsiDatabase *db = libmsi_database_new(file, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
     g_free(file);
     if (!db)
@@ -189,7 +196,7 @@ static gchar *install_dir(const gchar *commandLine)
 
 unsigned int MsiInstallProductW(const gunichar2 *packagePath, const gunichar2 *commandLine)
 {
-    gchar *package = utf8(packagePath), *line = utf8(commandLine), *target = install_dir(line);
+    gchar *package = path_utf8(packagePath), *line = path_utf8(commandLine), *target = install_dir(line);
     g_free(line);
     LibmsiDatabase *db = package ? libmsi_database_new(package, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
     unsigned int result = ERROR_SUCCESS;
@@ -215,10 +222,12 @@ unsigned int MsiInstallProductW(const gunichar2 *packagePath, const gunichar2 *c
             if (dir)
                 g_dir_close(dir);
             gchar *from = g_build_filename(source, ".", NULL);
-            gchar *copy[] = { "cp", "-a", from, target, NULL };
+            gchar *copy[] = { "cp", "-a", from, target, NULL }, *executable[] = { "chmod", "-R", "a+x", target, NULL };
             g_mkdir_with_parents(target, 0755);
             if (!g_file_test(source, G_FILE_TEST_IS_DIR)
-                || !g_spawn_sync(NULL, copy, NULL, G_SPAWN_SEARCH_PATH, NULL, NULL, NULL, NULL, &status, NULL) || status != 0) {
+                || !g_spawn_sync(NULL, copy, NULL, G_SPAWN_SEARCH_PATH, NULL, NULL, NULL, NULL, &status, NULL) || status != 0
+                /* any file can be run on Windows: the installed ones are marked executable */
+                || !g_spawn_sync(NULL, executable, NULL, G_SPAWN_SEARCH_PATH, NULL, NULL, NULL, NULL, &status, NULL) || status != 0) {
                 gchar *message = g_strdup_printf("Error 1310. Error writing to file: %s.", target);
                 result = install_error(message);
                 g_free(message);

@@ -8,12 +8,14 @@ using System.Diagnostics;
 /// </summary>
 public class Fresh : MarshalByRefObject
 {
-    public static T In<T>(Func<Fresh, T> use)
+    public static T In<T>(Func<Fresh, T> use) => In<Fresh, T>(use);
+
+    public static T In<TWorker, T>(Func<TWorker, T> use) where TWorker : MarshalByRefObject
     {
         var domain = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
         try
         {
-            return use((Fresh)domain.CreateInstanceAndUnwrap(typeof(Fresh).Assembly.FullName, typeof(Fresh).FullName));
+            return use((TWorker)domain.CreateInstanceAndUnwrap(typeof(TWorker).Assembly.FullName, typeof(TWorker).FullName));
         }
         finally
         {
@@ -23,10 +25,9 @@ public class Fresh : MarshalByRefObject
 
     public object GetValue(string key, string name) => Registry.GetValue(key, name, null);
 
-    public bool DeleteValue(string key, string name)
+    public bool SetValue(string key, string name, object value)
     {
-        using (var regKey = Registry.LocalMachine.OpenSubKey(key, true))
-            regKey?.DeleteValue(name, false);
+        Registry.SetValue(key, name, value);
         return true;
     }
 

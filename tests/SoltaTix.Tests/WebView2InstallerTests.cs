@@ -17,7 +17,7 @@ public class WebView2InstallerTests : IDisposable
 
     public void Dispose()
     {
-        Fresh.In(f => f.DeleteValue(LogKey, "WebViewInstallation") && f.DeleteKey(ClientKey));
+        Fresh.In(f => f.DeleteKey(LogKey) && f.DeleteKey(ClientKey));
         if (Directory.Exists(folder))
             Directory.Delete(folder, true);
     }
