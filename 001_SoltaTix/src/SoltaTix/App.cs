@@ -50,6 +50,7 @@ namespace SoltaTix
             iceApp.setMainPageData(iceApp.getInstallDir(), chooseLanguage(iceApp, configFile.Language));
             bool silent = args.Any(arg => arg.Equals("/silent", StringComparison.OrdinalIgnoreCase));
 
+            // The window icons are pack://application resources, which need the Application.
             var application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             MainPage.ShowUpdateCheckBox = File.Exists(Path.Combine(appFolder, SetupArchiveName));
             MainPage mainPage;
