@@ -59,11 +59,15 @@ public class InstallerStepsTests : IDisposable
     readonly string netshRules = TestData.Built(Path.Combine("netsh", "firewall-rules.txt"));
     Process mirror;
 
+    static InstallerStepsTests()
+    {
+        Environment.SetEnvironmentVariable("PATH", TestData.Built("netsh") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     public InstallerStepsTests()
     {
         installDir = Path.Combine(appFolder, "Program Files", "Tormera 2024");
         File.WriteAllText(Path.Combine(appFolder, "SoltaTix.ini"), "[Setup]\nView=TormeraOne\nProductVersion=2023.5\n");
-        Environment.SetEnvironmentVariable("PATH", TestData.Built("netsh") + ":" + Environment.GetEnvironmentVariable("PATH"));
         File.Delete(netshRules);
     }
 
