@@ -29,7 +29,8 @@ class SetupArchive
             {
                 string path = Path.Combine(folder, entry.FullName);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                entry.ExtractToFile(path, true);
+                if (entry.Name.Length > 0)
+                    entry.ExtractToFile(path, true);
             }
         }
         return 0;
