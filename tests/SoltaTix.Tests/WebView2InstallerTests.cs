@@ -24,7 +24,7 @@ public class WebView2InstallerTests : IDisposable
 
     void copyExe(string name)
     {
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(folder, name));
+        File.Copy(TestData.Built(name), Path.Combine(folder, name));
         // Mono starts a program from the working folder only when it is marked executable.
         Fresh.Run(folder, "chmod", "+x " + name);
     }
