@@ -26,7 +26,9 @@ namespace IxroVex.Utils
 			// Local time is converted to UTC before subtracting the epoch, then truncated to whole
 			// seconds as an int.
 			UnixTimestamp = ((int)(System.DateTime.Now.ToUniversalTime( ) - new System.DateTime( 1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
-			ASK = "YOUR_API_SECRET_KEY";
+			// The secret, a lowercase hex string, is the setting TORMERA_API_SECRET_KEY of the
+			// environment; there is no built-in one.
+			ASK = Environment.GetEnvironmentVariable("TORMERA_API_SECRET_KEY") ?? throw new InvalidOperationException("TORMERA_API_SECRET_KEY is not set");
 
 			if(String.IsNullOrEmpty(tormeraAPIId)){
 				AAI = "YOUR_API_ID";
@@ -75,10 +77,11 @@ namespace IxroVex.Utils
 			byte[] bytesToSign;
 			bytesToSign = Encoding.UTF8.GetBytes(GetStringToSign());
 
-			HMACSHA1 signHash = new HMACSHA1(UnHexlify(ASK));
-
-			// The signature is the Base64 of the 20-byte HMAC-SHA1 digest.
-			return System.Convert.ToBase64String(signHash.ComputeHash(bytesToSign));
+			using (HMACSHA1 signHash = new HMACSHA1(UnHexlify(ASK)))
+			{
+				// The signature is the Base64 of the 20-byte HMAC-SHA1 digest.
+				return System.Convert.ToBase64String(signHash.ComputeHash(bytesToSign));
+			}
 		}
 
 		protected string GetAuthorizationString(){
