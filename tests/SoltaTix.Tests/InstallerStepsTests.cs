@@ -30,7 +30,8 @@ public class Flow : MarshalByRefObject
         var trace = new List<string>();
         ExitReason? exitReason = null;
         steps.actionExitInstaller = reason => exitReason = reason;
-        while (exitReason == null)
+        // A step that never ends fails the test, with an empty exit reason, instead of hanging it.
+        for (var deadline = DateTime.Now.AddMinutes(2); exitReason == null && DateTime.Now < deadline; )
         {
             if (steps.onTimerTick())
                 trace.Add(InstallerSteps.currentStep + " " + steps.CurrentProgressPercentage + " " + steps.CurrentStepAdditionalInfo);
@@ -100,7 +101,7 @@ public class InstallerStepsTests : IDisposable
         if (msi)
         {
             string msiFiles = TestData.NewFolder();
-            File.WriteAllText(Path.Combine(msiFiles, "post_msi.bat"), "#!/bin/sh\ntouch \"$(dirname \"$0\")/post_msi.ran\"\n");
+            File.WriteAllText(Path.Combine(msiFiles, "post_msi.bat"), "#!/bin/sh -e\nhead -c 100000 /dev/zero\ntouch \"$(dirname \"$0\")/post_msi.ran\"\n");
             File.Copy(TestData.Built("Tormera.exe"), Path.Combine(msiFiles, "Tormera.exe"));
             File.Move(TestData.BuildMsi(msiFiles, "Setup_Tormera.msi", tormera ? new[] { "Tormera.exe", "post_msi.bat" } : new[] { "post_msi.bat" }),
                       Path.Combine(folder, "Setup_Tormera.msi"));
@@ -146,8 +147,12 @@ public class InstallerStepsTests : IDisposable
     [Fact]
     public void DownloadedArchiveIsInstalledAndTormeraStarted()
     {
-        serve(makeArchive(Path.Combine(appFolder, "served.exe"), TestData.TormeraSubject));
-        string[] trace = run(Path.Combine(appFolder, "download.exe"), false);
+        string served = makeArchive(Path.Combine(appFolder, "served.exe"), TestData.TormeraSubject), download = Path.Combine(appFolder, "download.exe");
+        serve(served);
+        // A larger file left at the download's path by an earlier run is replaced, not overwritten in part.
+        File.WriteAllBytes(download, new byte[new FileInfo(served).Length + 4096]);
+        string[] trace = run(download, false);
+        Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(download));
 
         // Mono has no message-mode named pipe, so Tormera's READY never arrives: it exits first.
         Assert.Equal("TormeraCrashed", trace.Last());
@@ -200,6 +205,7 @@ public class InstallerStepsTests : IDisposable
             Assert.Equal("CannotDownloadArchive", run(download, false).Last());
             Assert.False(File.Exists(download));
         }
+        Assert.Equal("CannotDownloadArchive", run(Path.Combine(appFolder, "missing", "download.exe"), false).Last());
     }
 
     [Fact]

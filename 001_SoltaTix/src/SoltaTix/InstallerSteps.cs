@@ -239,9 +239,9 @@ namespace SoltaTix
         {
             try
             {
-                // Open the archive for writing
+                // Create the archive for writing; a file left by an earlier run is emptied first
                 // FileStream is IDispossable
-                using (var archive = File.OpenWrite(filePath))
+                using (var archive = File.Create(filePath))
                 {
                     using (var client = new HttpClient())
                     {
@@ -316,6 +316,14 @@ namespace SoltaTix
                     lock (sfxArchive_Synch)
                     {
                         sfxArchiveDownloadEnded = ret;
+                    }
+                }
+                else
+                {
+                    // The archive could not even be created, so the step ends as a failed download.
+                    lock (sfxArchive_Synch)
+                    {
+                        sfxArchiveDownloadEnded = ExitReason.CannotDownloadArchive;
                     }
                 }
         }
@@ -694,7 +702,8 @@ namespace SoltaTix
         private void runPostMsiBatchFile()
         {
             string post_msi_batchPath = Path.Combine(iceApp.getInstallDir(), @"post_msi.bat");
-            // The batch file is optional; when it exists, it is started without waiting.
+            // The batch file is optional; when it exists, it is started without waiting. Its output
+            // is read and dropped, so a full pipe never blocks it.
             if (File.Exists(post_msi_batchPath))
             {
                 var batchProcess = new Process();
@@ -704,6 +713,7 @@ namespace SoltaTix
                 batchProcess.StartInfo.FileName = post_msi_batchPath;
                 batchProcess.StartInfo.CreateNoWindow = true;
                 batchProcess.Start();
+                batchProcess.BeginOutputReadLine();
             }
         }
 
