@@ -134,8 +134,8 @@ namespace SoltaTix
         private void MainPage_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             // Enter goes through the same path as the Install button, including the Ctrl+Shift+Alt
-            // check.
-            if (e.Key == Key.Return)
+            // check, and only while that button is enabled.
+            if (e.Key == Key.Return && buttonInstall.IsEnabled)
                 buttonInstall_Click(null, null);
         }
 

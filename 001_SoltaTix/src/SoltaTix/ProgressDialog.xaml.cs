@@ -37,12 +37,10 @@ namespace SoltaTix
             {
                 this.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             }
-            this.MouseDown += (sender, args) => DragMove();
+            this.MouseDown += (sender, args) => { if (args.ChangedButton == System.Windows.Input.MouseButton.Left) DragMove(); };
             this.Loaded += ProgressDialog_Loaded;
 
-            // The check uses MainBrushResId but the brush is read with ProgressBgBrushResId, so
-            // both ids must exist for a background to be set.
-            if (Resources.Contains(ViewDependentData.Instance.MainBrushResId))
+            if (Resources.Contains(ViewDependentData.Instance.ProgressBgBrushResId))
             {
                 installProgress_mainPanel.Background = (Resources[ViewDependentData.Instance.ProgressBgBrushResId] as System.Windows.Media.ImageBrush);
             }
@@ -127,11 +125,12 @@ namespace SoltaTix
                 }
                 Thread.Sleep(500);
             }
+            key?.Close();
         }
         private void exitSilentInstaller(ExitReason reason)
         {
-            silentInstallerIsRunning = false;
             exitCode = reason;
+            silentInstallerIsRunning = false;
         }
 
         private void startInstallation()
