@@ -68,7 +68,7 @@ namespace IxroVex.TormeraServerAPI
         public static bool SIMULATE_REDISCOVERY_FROM_SERVER = false;
         public static bool UseTimeoutForCentennialApp = false;
 
-        private static bool isRediscoveryRunning = false;
+        private static int isRediscoveryRunning = 0;
 
         public class RequestData
         {
@@ -342,23 +342,26 @@ namespace IxroVex.TormeraServerAPI
                 && requestErrorNeedsRediscovery(Error))
             {
                 logger.WarnFormat("Failed request requires rediscovery: {0}", requestUrl);
-                // The flag is a plain static bool, not locked, and is cleared only after
-                // onErrorNeedsRediscovery returns. If that callback throws, the flag stays set and
-                // every later rediscovery is skipped.
-                if (isRediscoveryRunning)
+                // The flag is tested and set in one step, so only one thread runs a rediscovery,
+                // and it is cleared even when onErrorNeedsRediscovery throws.
+                if (Interlocked.Exchange(ref isRediscoveryRunning, 1) == 1)
                 {
                     logger.WarnFormat("Skipped rediscovery because another one is already running (requestUrl={0})", requestUrl.AbsoluteUri);
                     return;
                 }
-                isRediscoveryRunning = true;
 
                 logger.WarnFormat("Server requested a new session: {0} CurrentSession={1}", requestUrl.AbsoluteUri, CurrentSession);
                 // RequestSession, not CurrentSession, is passed: it is the session this request
                 // was built in, so the creator can tell whether the failure refers to a session
                 // that has already been replaced.
-                sessionCreator?.onErrorNeedsRediscovery(RequestSession);
-
-                isRediscoveryRunning = false;
+                try
+                {
+                    sessionCreator?.onErrorNeedsRediscovery(RequestSession);
+                }
+                finally
+                {
+                    isRediscoveryRunning = 0;
+                }
             }
         }
 
