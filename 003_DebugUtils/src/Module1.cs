@@ -526,11 +526,12 @@ internal partial class Module1 {
 		else
 		if (fileInfo.IsReadOnly)
 		{
+			// A read-only file is only noted: configuring just reads it.
 			readOnlyPath = fileInfo.FullName;
 			Trace.WriteLine(
 				System.String.Concat("WARNING: log4net config file is read-only: ", readOnlyPath)
 			);
-			result = null;
+			result = fileInfo;
 		}
 		else
 			result = fileInfo;
@@ -542,8 +543,8 @@ internal partial class Module1 {
 		ATL.AtlBlockE8* filename)
 	{
 		System.IO.FileInfo fileInfo = null;
-		// LoadConfigFile writes a trace warning and returns null for a missing or read-only file,
-		// so in those cases configuration is skipped rather than attempted.
+		// LoadConfigFile writes a trace warning and returns null for a missing file, so in that
+		// case configuration is skipped rather than attempted.
 		fileInfo = LoadConfigFile(filename);
 		bool result;
 		if (fileInfo != null)

@@ -70,7 +70,7 @@ public class ProcessInfoNET : System.IDisposable {
 	}
 
 	public unsafe int GetPrivateMemoryKB() {
-		int result = Module1.ReadProcessId(m_processInfo);
+		int result = Module1.ProcessInfo__GetPrivateMemoryKB_disp(m_processInfo);
 		// Without this, the wrapper could be collected while the native call is still using
 		// m_processInfo.
 		System.GC.KeepAlive((object)this);
