@@ -297,9 +297,11 @@ namespace SoltaTix
                                                    CancellationToken token)
         {
                 await downloadArchive(url, filePath, token);
+                // Without an archive file (it could not even be created) the step ends as a failed download.
+                ExitReason ret = ExitReason.CannotDownloadArchive;
                 if (File.Exists(filePath))
                 {
-                    ExitReason ret = ExitReason.Success;
+                    ret = ExitReason.Success;
                     string RS_SIGNATURE_RDN_TYPE = @"C=DE, S=Example State, L=Example City, O=Tormera AG, OU=Digital ID Class 3 - Microsoft Software Validation v2, CN=Tormera AG";
                     // A cancelled download is treated like a bad signature: the partial file is
                     // deleted and the step ends with CannotDownloadArchive.
@@ -312,19 +314,11 @@ namespace SoltaTix
                         }
                         catch (Exception) { }
                     }
-
-                    lock (sfxArchive_Synch)
-                    {
-                        sfxArchiveDownloadEnded = ret;
-                    }
                 }
-                else
+
+                lock (sfxArchive_Synch)
                 {
-                    // The archive could not even be created, so the step ends as a failed download.
-                    lock (sfxArchive_Synch)
-                    {
-                        sfxArchiveDownloadEnded = ExitReason.CannotDownloadArchive;
-                    }
+                    sfxArchiveDownloadEnded = ret;
                 }
         }
 
