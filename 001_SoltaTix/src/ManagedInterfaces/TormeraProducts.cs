@@ -11,7 +11,7 @@ namespace ManagedInterfaces
             if (value < ((int)OLD_TormeraViewType.TormeraOne))    // negative numbers = 'first time' installs (no tormera view chosen yet)
                 return TormeraViewType.TormeraOne;
 
-            else if (value < 1000)    // old produryType entries are below 1000
+            else if (value < 1000)    // old productType entries are below 1000
             {
                 switch ((OLD_TormeraViewType)value)
                 {

@@ -682,15 +682,15 @@ namespace SoltaTix
             // argument.
             string netshName = dataFromMSI.appDataChildFolderName.Replace(' ', '_');
 
-            var sevenZipProcess = new System.Diagnostics.Process();
-            sevenZipProcess.StartInfo.UseShellExecute = false;
-            sevenZipProcess.StartInfo.RedirectStandardOutput = true;
-            sevenZipProcess.StartInfo.FileName = @"mynetsh.bat";
-            sevenZipProcess.StartInfo.Arguments=  netshName + @" """ + getTormeraExePath() + @"""";
-            sevenZipProcess.StartInfo.CreateNoWindow = true;
+            var netshProcess = new Process();
+            netshProcess.StartInfo.UseShellExecute = false;
+            netshProcess.StartInfo.RedirectStandardOutput = true;
+            netshProcess.StartInfo.FileName = @"mynetsh.bat";
+            netshProcess.StartInfo.Arguments=  netshName + @" """ + getTormeraExePath() + @"""";
+            netshProcess.StartInfo.CreateNoWindow = true;
             // Started without waiting for the process to exit, so the next steps run while it is
             // still working.
-            sevenZipProcess.Start();
+            netshProcess.Start();
         }
 
         private void runPostMsiBatchFile()
@@ -831,7 +831,7 @@ namespace SoltaTix
                     }
                     catch (IOException ioe)
                     {
-                        logger.Error(("Error communicating with Tormera: " + ioe.Message));
+                        logger.Error("Error communicating with Tormera: " + ioe.Message);
                     }
 
                     // This is reached after READY, after the pipe is closed, and after an

@@ -102,7 +102,7 @@ namespace SoltaTix
 
         /// <summary>
         /// This blocks the calling thread until the steps call actionExitInstaller; progress is
-        /// polled every 500 ms and mirrored to the current user's registry key.
+        /// polled every TIMER_TICK ms and mirrored to the current user's registry key.
         /// </summary>
         public void runInstallerStepSilently(InstallerSteps installerSteps)
         {
@@ -123,7 +123,7 @@ namespace SoltaTix
                         //ignore
                     }
                 }
-                Thread.Sleep(500);
+                Thread.Sleep(InstallerSteps.TIMER_TICK);
             }
             key?.Close();
         }
@@ -140,7 +140,7 @@ namespace SoltaTix
             installerSteps.actionExitInstaller = exitSetup;
 
             progressBar.Value = 0;
-            timer.Interval = TimeSpan.FromMilliseconds(500);
+            timer.Interval = TimeSpan.FromMilliseconds(InstallerSteps.TIMER_TICK);
             timer.Tick += Timer_Tick;
             timer.Start();
         }

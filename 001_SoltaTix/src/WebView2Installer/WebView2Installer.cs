@@ -27,7 +27,7 @@ namespace WebView2Installer
 
 		static WebView2Installer()
 		{
-			InitialWebView2Version = getWevView2Version();
+			InitialWebView2Version = getWebView2Version();
 			// A log value under either the new or the old key counts as a previous run. This is
 			// evaluated once, when the type is first used.
 			InstallerAlreadyRun = findLogMessage(newInstallerRegKey) || findLogMessage(oldInstallerRegKey);
@@ -48,7 +48,7 @@ namespace WebView2Installer
 		//**************************************************
 		//**************************************************
 		//**************************************************
-		public static string getWevView2Version()
+		public static string getWebView2Version()
 		{
 			try
 			{
@@ -65,7 +65,7 @@ namespace WebView2Installer
 		}
 		public static bool isWebView2Installed()
 		{
-			return !String.IsNullOrEmpty(getWevView2Version());
+			return !String.IsNullOrEmpty(getWebView2Version());
 		}
         //The main entry point for the application.
         [STAThread]
@@ -75,7 +75,7 @@ namespace WebView2Installer
 
 			if (isWebView2Installed())
 			{
-				logMessage("WebView2 already installed, pv=" + getWevView2Version());
+				logMessage("WebView2 already installed, pv=" + getWebView2Version());
 			}
 			else
 			{

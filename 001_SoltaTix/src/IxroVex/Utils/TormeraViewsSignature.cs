@@ -74,8 +74,7 @@ namespace IxroVex.Utils
 
 		protected string GetSignature()
 		{
-			byte[] bytesToSign;
-			bytesToSign = Encoding.UTF8.GetBytes(GetStringToSign());
+			byte[] bytesToSign = Encoding.UTF8.GetBytes(GetStringToSign());
 
 			using (HMACSHA1 signHash = new HMACSHA1(UnHexlify(ASK)))
 			{
