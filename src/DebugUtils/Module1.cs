@@ -302,40 +302,35 @@ internal partial class Module1 {
 	internal unsafe static bool IsFatalLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		bool enabled = GetWrapperFromHandle((q*)log).IsFatalEnabled();
-		return enabled;
+		return GetWrapperFromHandle((q*)log).IsFatalEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsErrorLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		bool enabled = GetWrapperFromHandle((q*)log).IsErrorEnabled();
-		return enabled;
+		return GetWrapperFromHandle((q*)log).IsErrorEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsWarnLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		bool enabled = GetWrapperFromHandle((q*)log).IsWarnEnabled();
-		return enabled;
+		return GetWrapperFromHandle((q*)log).IsWarnEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsInfoLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		bool enabled = GetWrapperFromHandle((q*)log).IsInfoEnabled();
-		return enabled;
+		return GetWrapperFromHandle((q*)log).IsInfoEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsDebugLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		bool enabled = GetWrapperFromHandle((q*)log).IsDebugEnabled();
-		return enabled;
+		return GetWrapperFromHandle((q*)log).IsDebugEnabled();
 	}
 
 	internal unsafe static void LogFatal(
@@ -389,13 +384,12 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		string message;
 		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
 		string text = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		// Detail and Verbose have no level of their own in log4net, so they are sent at Debug
 		// level with a text prefix. Log filters that work by level cannot tell them apart from
 		// Debug.
-		message = System.String.Concat("|Detail| ", text);
+		string message = System.String.Concat("|Detail| ", text);
 		wrapper.Debug(message);
 	}
 
@@ -403,10 +397,9 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		string message;
 		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
 		string text = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
-		message = System.String.Concat("|Verbose| ", text);
+		string message = System.String.Concat("|Verbose| ", text);
 		wrapper.Debug(message);
 	}
 
@@ -414,7 +407,6 @@ internal partial class Module1 {
 	internal unsafe static BelsaTra.BaseServicesNet.Log4NetWrapper GetWrapperFromHandle(
 		q* handle)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper;
 		// The handle points at a 64-bit slot that holds a GCHandle value produced by
 		// AllocWrapperHandle. If that slot is zero or stale, GCHandle.FromIntPtr throws.
 		IntPtr pointer = new IntPtr(*(long*)handle);
@@ -422,8 +414,7 @@ internal partial class Module1 {
 		// The cast throws InvalidCastException if the handle target is not a Log4NetWrapper. If
 		// SetWrapperHandle has not stored a wrapper yet, the target is null and the callers'
 		// method calls throw NullReferenceException.
-		wrapper = (BelsaTra.BaseServicesNet.Log4NetWrapper)gcHandle.Target;
-		return wrapper;
+		return (BelsaTra.BaseServicesNet.Log4NetWrapper)gcHandle.Target;
 	}
 
 	[SecurityCritical]
@@ -432,14 +423,12 @@ internal partial class Module1 {
 		q* handle,
 		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper)
 	{
-		q* result;
 		IntPtr pointer = new IntPtr(*(long*)handle);
 		GCHandle gcHandle = GCHandle.FromIntPtr(pointer);
 		// This replaces the target of the existing handle in place. The slot keeps the same value,
 		// so native code holding the Impl pointer sees the new wrapper.
 		gcHandle.Target = wrapper;
-		result = handle;
-		return result;
+		return handle;
 	}
 
 	[global::System.Diagnostics.DebuggerStepThrough]
@@ -483,7 +472,7 @@ internal partial class Module1 {
 				FreeWrapperHandle((q*)impl);
 				// The size passed here is 8 bytes, which is exactly the one 64-bit slot that holds
 				// the GC handle value.
-				delete((void*)impl, 8ul);
+				delete(impl, 8ul);
 			}
 		}
 	}
@@ -494,32 +483,27 @@ internal partial class Module1 {
 	{
 		// The source argument is ignored. The configurator holds no state of its own to copy, so
 		// copy-construction only returns the target.
-		BelsaTra.BaseServices.log4NetNativeWrapper.LogXmlConfigurator* result = target;
-		return result;
+		return target;
 	}
 
 	internal unsafe static BelsaTra.BaseServices.log4NetNativeWrapper.LogXmlConfigurator* ForwardConfiguratorPointer(
 		BelsaTra.BaseServices.log4NetNativeWrapper.LogXmlConfigurator* target,
 		BelsaTra.BaseServices.log4NetNativeWrapper.LogXmlConfigurator* source)
 	{
-		BelsaTra.BaseServices.log4NetNativeWrapper.LogXmlConfigurator* result = target;
-		return result;
+		return target;
 	}
 
 	internal unsafe static System.IO.FileInfo LoadConfigFile(
 		ATL.AtlBlockE8* filename)
 	{
-		System.IO.FileInfo fileInfo = null;
-		fileInfo = new System.IO.FileInfo(new string(GetAtlStringBuffer((ATL.AtlBlockF8*)filename)));
+		System.IO.FileInfo fileInfo = new System.IO.FileInfo(new string(GetAtlStringBuffer((ATL.AtlBlockF8*)filename)));
 		System.IO.FileInfo result;
-		string readOnlyPath;
 		// The existence check comes before the read-only check. A missing file is therefore
 		// reported as missing, never as read-only.
 		if (!fileInfo.Exists)
 		{
-			string missingPath = fileInfo.FullName;
 			Trace.WriteLine(
-				System.String.Concat("WARNING: log4net config file not found at ", missingPath)
+				System.String.Concat("WARNING: log4net config file not found at ", fileInfo.FullName)
 			);
 			result = null;
 		}
@@ -527,9 +511,8 @@ internal partial class Module1 {
 		if (fileInfo.IsReadOnly)
 		{
 			// A read-only file is only noted: configuring just reads it.
-			readOnlyPath = fileInfo.FullName;
 			Trace.WriteLine(
-				System.String.Concat("WARNING: log4net config file is read-only: ", readOnlyPath)
+				System.String.Concat("WARNING: log4net config file is read-only: ", fileInfo.FullName)
 			);
 			result = fileInfo;
 		}
@@ -542,17 +525,15 @@ internal partial class Module1 {
 	internal unsafe static bool ConfigureLog4Net(
 		ATL.AtlBlockE8* filename)
 	{
-		System.IO.FileInfo fileInfo = null;
 		// LoadConfigFile writes a trace warning and returns null for a missing file, so in that
 		// case configuration is skipped rather than attempted.
-		fileInfo = LoadConfigFile(filename);
+		System.IO.FileInfo fileInfo = LoadConfigFile(filename);
 		bool result;
 		if (fileInfo != null)
 		{
 			BelsaTra.BaseServicesNet.Log4NetWrapper.Configure(fileInfo);
-			string fullPath = fileInfo.FullName;
 			Trace.WriteLine(
-				System.String.Concat("INFO: log4net config loaded from ", fullPath)
+				System.String.Concat("INFO: log4net config loaded from ", fileInfo.FullName)
 			);
 			result = true;
 		}
@@ -565,17 +546,15 @@ internal partial class Module1 {
 	internal unsafe static bool ConfigureLog4NetWatched(
 		ATL.AtlBlockE8* filename)
 	{
-		System.IO.FileInfo fileInfo = null;
-		fileInfo = LoadConfigFile(filename);
+		System.IO.FileInfo fileInfo = LoadConfigFile(filename);
 		bool result;
 		if (fileInfo != null)
 		{
 			// Unlike Configure, this keeps watching the file and reapplies the configuration
 			// whenever it changes.
 			BelsaTra.BaseServicesNet.Log4NetWrapper.ConfigureAndWatch(fileInfo);
-			string fullPath = fileInfo.FullName;
 			Trace.WriteLine(
-				System.String.Concat("INFO: log4net config loaded from ", fullPath)
+				System.String.Concat("INFO: log4net config loaded from ", fileInfo.FullName)
 			);
 			result = true;
 		}
@@ -596,16 +575,14 @@ internal partial class Module1 {
 	{
 		// The source argument is ignored here as well, because UsageStatistics carries no native
 		// state to copy.
-		BelsaTra.BaseServices.UsageStatistics* result = target;
-		return result;
+		return target;
 	}
 
 	internal unsafe static BelsaTra.BaseServices.UsageStatistics* ForwardUsageStatsPointer(
 		BelsaTra.BaseServices.UsageStatistics* target,
 		BelsaTra.BaseServices.UsageStatistics* source)
 	{
-		BelsaTra.BaseServices.UsageStatistics* result = target;
-		return result;
+		return target;
 	}
 
 	internal unsafe static void ReportUsage(
@@ -665,8 +642,7 @@ internal partial class Module1 {
 	{
 		// This reads the first 32-bit field of ProcessInfo directly, so it relies on that field
 		// being at offset 0.
-		int id = *(int*)info;
-		return id;
+		return *(int*)info;
 	}
 
 	internal unsafe static PostRawDllMain* AttachProcess(
@@ -740,16 +716,9 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ShouldRunNativeStartup()
 	{
-		int shouldRun;
 		// Native startup is run at most once. The state check keeps a second AppDomain from
 		// repeating CRT initialization that has already been done.
-		if (ho() && !dy || hp() && !ee && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
-			shouldRun = 1;
-		else
-			shouldRun = 0;
-		// The result is masked to its low byte to match the U1 bool marshalled back to native
-		// code.
-		return (shouldRun & 255) != 0;
+		return ho() && !dy || hp() && !ee && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -846,7 +815,7 @@ internal partial class Module1 {
 		{
 			// The shared count of loaded domains is decremented before callbacks run. Only the
 			// last domain out runs the process-wide cleanup.
-			bool released = Interlocked.Decrement(ref dz) == 0;
+			bool released = Interlocked.Decrement(ref LoadedDomainCount) == 0;
 			RunAppExitCallback();
 			if (released)
 			ik();
@@ -862,7 +831,7 @@ internal partial class Module1 {
 	{
 		try
 		{
-			bool released = Interlocked.Decrement(ref dz) == 0;
+			bool released = Interlocked.Decrement(ref LoadedDomainCount) == 0;
 			RunAppExitCallback();
 			if (released)
 			ik();
@@ -911,7 +880,7 @@ internal partial class Module1 {
 			// The increment sits in an empty try with a finally so that a thread abort cannot fall
 			// between the increment and setting counted. This keeps the count and its undo in
 			// step.
-			try { } finally { Interlocked.Increment(ref dz); counted = true; }
+			try { } finally { Interlocked.Increment(ref LoadedDomainCount); counted = true; }
 			ih(support);
 		}
 		catch (Exception e)
@@ -1001,23 +970,18 @@ internal partial class Module1 {
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool HasTlsValue()
+	internal static bool HasAtExitLock()
 	{
-		int hasValue;
-		if (ja() == null)
-			hasValue = 0;
-		else
-			hasValue = 1;
-		return (hasValue & 255) != 0;
+		return GetAtExitLock() != null;
 	}
 
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
-	internal static void EnterTlsScope()
+	internal static void AddAtExitLockRef()
 	{
-		if (!HasTlsValue())
+		if (!HasAtExitLock())
 		{
-			// The first entry on a thread creates the lock object and resets the depth. Entries
+			// The first entry creates the lock object and resets the depth. Entries
 			// after that only add to the depth.
 			SetStateObject(new object());
 			LockDepth = 0;
@@ -1029,40 +993,40 @@ internal partial class Module1 {
 
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
-	internal static void ExitTlsScope()
+	internal static void RemoveAtExitLockRef()
 	{
 		LockDepth = LockDepth - 1;
 		if (LockDepth == 0)
 		{
-			jb();
+			DestroyAtExitLock();
 		}
 	}
 
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
-	internal static void LockTls()
+	internal static void EnterAtExitLock()
 	{
-		Monitor.Enter(ja());
+		Monitor.Enter(GetAtExitLock());
 	}
 
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
-	internal static void UnlockTls()
+	internal static void ExitAtExitLock()
 	{
-		Monitor.Exit(ja());
+		Monitor.Exit(GetAtExitLock());
 	}
 
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool TryLockTls()
+	internal static bool TryEnterAtExitLock()
 	{
 		bool locked = false;
 		// These calls lock only when a lock object exists, so the caller must pass the returned
 		// flag to decide whether to unlock.
-		if (HasTlsValue())
+		if (HasAtExitLock())
 		{
-			LockTls();
+			EnterAtExitLock();
 			locked = true;
 		}
 		return locked;
@@ -1071,12 +1035,12 @@ internal partial class Module1 {
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool TryUnlockTls()
+	internal static bool TryExitAtExitLock()
 	{
 		bool unlocked = false;
-		if (HasTlsValue())
+		if (HasAtExitLock())
 		{
-			UnlockTls();
+			ExitAtExitLock();
 			unlocked = true;
 		}
 		return unlocked;
@@ -1085,35 +1049,34 @@ internal partial class Module1 {
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool BeginTlsCheck()
+	internal static bool BeginAtExitLockCheck()
 	{
-		EnterTlsScope();
-		return HasTlsValue();
+		AddAtExitLockRef();
+		return HasAtExitLock();
 	}
 
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
-	internal static void EndTlsCheck()
+	internal static void EndAtExitLockCheck()
 	{
-		ExitTlsScope();
+		RemoveAtExitLockRef();
 	}
 
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static int _initatexit_m()
 	{
-		bool expected = true;
 		int result = 0;
-		if (BeginTlsCheck() == expected)
+		if (BeginAtExitLockCheck())
 		{
 			// The 256 bytes hold 32 function pointers of 8 bytes each, which matches the capacity
 			// of 32 set below. Begin and end start equal, so the list starts empty.
 			IntPtr buffer = Marshal.AllocHGlobal(256);
 			// The list start is stored encoded and must be decoded with DecodePointer before it is
 			// used.
-			eq = (delegate*<void>*)EncodePointer(buffer.ToPointer());
-			eu = eq;
-			er = 32UL;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(buffer.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32UL;
 			result = 1;
 		}
 		return result;
@@ -1123,8 +1086,7 @@ internal partial class Module1 {
 	[SecurityCritical]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool expected = true;
-		if (BeginTlsCheck() == expected)
+		if (BeginAtExitLockCheck())
 		{
 			IntPtr buffer = Marshal.AllocHGlobal(256);
 			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(buffer.ToPointer());

@@ -7,13 +7,13 @@ public class ScopedTraceNET : System.IDisposable {
 			Module1.ScopedTrace_delete_disp(trace);
 			// The native destructor has already run; this frees the 24 bytes, which must match
 			// ScopedTrace's declared Size.
-			Module1.delete((void*)(trace), (ulong)24);
+			Module1.delete(trace, 24);
 		}
 
 		m_scopedTrace = null;
 		// Keeps this wrapper reachable until the native pointer has been released, so a finalizer
 		// cannot run mid-call.
-		System.GC.KeepAlive((object)this);
+		System.GC.KeepAlive(this);
 	}
 
 	public static void SetEnabled([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool value) {
@@ -25,8 +25,7 @@ public class ScopedTraceNET : System.IDisposable {
 
 	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 	public static bool IsEnabled() {
-		bool enabled = s_isEnabled;
-		return enabled;
+		return s_isEnabled;
 	}
 
 	protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
@@ -39,7 +38,7 @@ public class ScopedTraceNET : System.IDisposable {
 
 	public void Dispose() {
 		Dispose(true);
-		System.GC.SuppressFinalize((object)this);
+		System.GC.SuppressFinalize(this);
 	}
 
 	/// <summary>
@@ -54,7 +53,7 @@ public class ScopedTraceNET : System.IDisposable {
 	/// </summary>
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 24)][System.Runtime.CompilerServices.NativeCppClass]
 	internal struct ScopedTrace {
-		private long kd;
+		private long alignment;
 	}
 }
 
@@ -64,53 +63,47 @@ public class ProcessInfoNET : System.IDisposable {
 	private unsafe void cleanup() {
 		// Called with no null check, so a second Dispose hands a null pointer to delete; the size
 		// 24 matches ProcessInfo's declared Size.
-		Module1.delete((void*)(m_processInfo), (ulong)24);
+		Module1.delete(m_processInfo, 24);
 		m_processInfo = null;
-		System.GC.KeepAlive((object)this);
+		System.GC.KeepAlive(this);
 	}
 
 	public unsafe int GetPrivateMemoryKB() {
 		int result = Module1.ProcessInfo__GetPrivateMemoryKB_disp(m_processInfo);
 		// Without this, the wrapper could be collected while the native call is still using
 		// m_processInfo.
-		System.GC.KeepAlive((object)this);
-		int value = result;
-		return value;
+		System.GC.KeepAlive(this);
+		return result;
 	}
 
 	public unsafe int GetVirtualMemoryKB() {
 		int result = Module1.ProcessInfo__GetVirtualMemoryKB_disp(m_processInfo);
-		System.GC.KeepAlive((object)this);
-		int value = result;
-		return value;
+		System.GC.KeepAlive(this);
+		return result;
 	}
 
 	public unsafe int GetAvailableMemoryKB() {
 		int result = Module1.ProcessInfo__GetAvailableMemoryKB_disp(m_processInfo);
-		System.GC.KeepAlive((object)this);
-		int value = result;
-		return value;
+		System.GC.KeepAlive(this);
+		return result;
 	}
 
 	public unsafe int GetLargestFreeMemoryRegionKB() {
 		int result = Module1.ProcessInfo__GetLargestFreeMemoryRegionKB_disp(m_processInfo);
-		System.GC.KeepAlive((object)this);
-		int value = result;
-		return value;
+		System.GC.KeepAlive(this);
+		return result;
 	}
 
 	public unsafe int GetThreadCount() {
 		int result = Module1.ProcessInfo__GetThreadCount_disp(m_processInfo);
-		System.GC.KeepAlive((object)this);
-		int value = result;
-		return value;
+		System.GC.KeepAlive(this);
+		return result;
 	}
 
 	public unsafe int GetHandleCount() {
 		int result = Module1.ProcessInfo__GetHandleCount_disp(m_processInfo);
-		System.GC.KeepAlive((object)this);
-		int value = result;
-		return value;
+		System.GC.KeepAlive(this);
+		return result;
 	}
 
 	protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
@@ -121,24 +114,24 @@ public class ProcessInfoNET : System.IDisposable {
 
 	public void Dispose() {
 		Dispose(true);
-		System.GC.SuppressFinalize((object)this);
+		System.GC.SuppressFinalize(this);
 	}
 }
 
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 24)][System.Runtime.CompilerServices.NativeCppClass]
 	internal struct ProcessInfo {
-		private int ln;
+		private int alignment;
 	}
 }
 
 namespace BelsaTra.BaseServices.log4NetNativeWrapper {
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 8)][System.Runtime.CompilerServices.NativeCppClass]
 	internal struct Log {
-		private long kr;
+		private long alignment;
 
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 8)][System.Runtime.CompilerServices.NativeCppClass]
 		internal struct Impl {
-			private long lb;
+			private long alignment;
 		}
 	}
 }
