@@ -10,10 +10,10 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// empty, the string is null or empty, or the range is too short. In each, pStart is
         /// returned and *ppszBufferString is set to null.
         /// </summary>
-        unsafe static internal byte* btx(byte* pStart, byte* pEnd, sbyte* pszString, sbyte** ppszBufferString)
+        unsafe static internal byte* copyStringToBuffer(byte* pStart, byte* pEnd, sbyte* pszString, sbyte** ppszBufferString)
         {
             byte* pRes;
-            if ((byte*)pStart == pEnd || pszString == null || *pszString == 0)
+            if (pStart == pEnd || pszString == null || *pszString == 0)
             {
                 if (ppszBufferString != null)
                     *ppszBufferString = null;
@@ -61,7 +61,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
             return pRes;
         }
 
-        public static unsafe void bua(ShellExecuter* a)
+        public static unsafe void ShellExecuter_uninitialize(ShellExecuter* a)
         {
             CoUninitialize();
         }
@@ -80,20 +80,14 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// Case-insensitive test over the prefix's length. An empty prefix returns false, not true.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool bue(char* str, char* prefix)
+        public static unsafe bool startsWithNoCase(char* str, char* prefix)
         {
             char* p = prefix;
             while (*(short*)p != 0)
                 ++p;
 
-            int incResult2;
             int len = (int)(p - prefix);
-            if (len == 0)
-                incResult2 = 0;
-            else
-                incResult2 = _wcsnicmp(str, prefix, (uint)len) == 0 ? 1 : 0;
-
-            return incResult2 != 0;
+            return len != 0 && _wcsnicmp(str, prefix, (uint)len) == 0;
         }
 
         /// <summary>
@@ -118,7 +112,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// mutex alive.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool buk(CSystemWideFlag* a)
+        public static unsafe bool CSystemWideFlag_exists(CSystemWideFlag* a)
         {
             bool result2 = false;
 
@@ -138,20 +132,20 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// <summary>
         /// Creates or opens the named mutex and stores the handle at offset 8, even when the mutex
         /// already existed. Returns true only when this call created it; on false with a stored
-        /// handle, buo still has to close it. Initial ownership comes from the flag set by bup, so
-        /// bup must run first, and Win32 applies it only when the mutex is newly created.
+        /// handle, CSystemWideFlag_close still has to close it. Initial ownership comes from the flag
+        /// set by CSystemWideFlag_setInitialOwner, so that must run first, and Win32 applies it only
+        /// when the mutex is newly created.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool bul(CSystemWideFlag* a)
+        public static unsafe bool CSystemWideFlag_create(CSystemWideFlag* a)
         {
             int creationOptions = *((byte*)a + 12) != 0 ? 1 : 0;
-            int v2 = (*(int*)((byte*)a + 8) = (int)CreateMutexW(null, creationOptions, cxi((ATL.af*)((byte*)a + 4)))) != 0 ? 1 : 0;
-
-            if (v2 == 0)
+            *(int*)((byte*)a + 8) = (int)CreateMutexW(null, creationOptions, cxi((ATL.af*)((byte*)a + 4)));
+            if (*(int*)((byte*)a + 8) == 0)
                 return false;
 
-            uint LastError = GetLastError();
-            if (LastError != 183 && LastError != 5)
+            uint lastError = GetLastError();
+            if (lastError != 183 && lastError != 5)
                 return true;
 
             return false;
@@ -161,7 +155,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// The wait maps to 0 when signaled and 1 on timeout (0x102). Anything else gives 2, which
         /// covers an abandoned mutex as well as a failed wait.
         /// </summary>
-        public static unsafe CSystemWideFlag.TWaitResult bum(CSystemWideFlag* a, uint dwMilliseconds)
+        public static unsafe CSystemWideFlag.TWaitResult CSystemWideFlag_wait(CSystemWideFlag* a, uint dwMilliseconds)
         {
             uint waitResult = WaitForSingleObject((void*)*(int*)((byte*)a + 8), dwMilliseconds);
             switch (waitResult)
@@ -177,10 +171,10 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         /// <summary>
         /// ReleaseMutex fails unless the calling thread owns the mutex. Ownership comes from a
-        /// successful bum wait or from initial ownership in bul.
+        /// successful CSystemWideFlag_wait or from initial ownership in CSystemWideFlag_create.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool bun(CSystemWideFlag* a)
+        public static unsafe bool CSystemWideFlag_release(CSystemWideFlag* a)
         {
             return ReleaseMutex((void*)*(int*)((byte*)a + 8)) != 0;
         }
@@ -189,16 +183,16 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// Handle values 0 and -1 both mean none. After closing, the slot is set to 0, so a second
         /// call does nothing.
         /// </summary>
-        public static unsafe void buo(CSystemWideFlag* a)
+        public static unsafe void CSystemWideFlag_close(CSystemWideFlag* a)
         {
-            if ((*(int*)((byte*)a + 8) != 0) && (*(int*)((byte*)a + 8) != 0) && (-1 != *(int*)((byte*)a + 8)))
+            if ((*(int*)((byte*)a + 8) != 0) && (-1 != *(int*)((byte*)a + 8)))
             {
                 CloseHandle((void*)*(int*)((byte*)a + 8));
                 *(int*)((byte*)a + 8) = 0;
             }
         }
 
-        public static unsafe void bup(CSystemWideFlag* a, [MarshalAs(UnmanagedType.U1)] bool bSetInitialOwnerToTrue)
+        public static unsafe void CSystemWideFlag_setInitialOwner(CSystemWideFlag* a, [MarshalAs(UnmanagedType.U1)] bool bSetInitialOwnerToTrue)
         {
             *(bool*)((byte*)a + 12) = bSetInitialOwnerToTrue;
         }
@@ -208,7 +202,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// date and clock but different weekday values still compare equal.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool buq(_SYSTEMTIME* t1, _SYSTEMTIME* t2)
+        public static unsafe bool systemTimesEqual(_SYSTEMTIME* t1, _SYSTEMTIME* t2)
         {
             bool equal = (*(ushort*)t1 == *(ushort*)t2) &&
                 (*(ushort*)((byte*)t1 + 2) == *(ushort*)((byte*)t2 + 2)) &&
@@ -224,7 +218,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// <summary>
         /// This handle slot uses -1 to mean no file, unlike CSystemWideFlag, which uses 0.
         /// </summary>
-        public static unsafe void buu(XYTraceHelper* a)
+        public static unsafe void XYTraceHelper_closeFile(XYTraceHelper* a)
         {
             if (*(int*)a != 0 && -1 != *(int*)a)
             {
@@ -239,7 +233,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// to the end so writes append. If the file is missing, the stored handle is -1, the same
         /// value as the closed state.
         /// </summary>
-        public static unsafe void* buw(XYTraceHelper* a)
+        public static unsafe void* XYTraceHelper_reopenFile(XYTraceHelper* a)
         {
             if (*(int*)a != 0 && -1 != *(int*)a)
                 CloseHandle((void*)*(int*)a);
@@ -270,7 +264,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// The handle is closed before the value at offset 16 is passed to cxn. That slot is then
         /// zeroed so repeated calls skip it.
         /// </summary>
-        public static unsafe void bvc(XYTraceHelper* a)
+        public static unsafe void XYTraceHelper_close(XYTraceHelper* a)
         {
             if (*(int*)a != 0 && -1 != *(int*)a)
             {
@@ -286,12 +280,8 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static unsafe std.ia* bvg(std.ic* a, std.ia* b)
         {
-            std.ia* result;
-            std.ie* tmp = (std.ie*)*(int*)a;
-            *(int*)b = (int)tmp;
-            result = b;
-
-            return result;
+            *(int*)b = *(int*)a;
+            return b;
         }
 
         /// <summary>
@@ -323,12 +313,8 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static unsafe std.ih* bvn(std.ic* a, std.ih* b)
         {
-            std.ih* result;
-            std.ie* tmp = (std.ie*)*(int*)a;
-            *(int*)b = (int)tmp;
-            result = b;
-
-            return result;
+            *(int*)b = *(int*)a;
+            return b;
         }
 
         /// <summary>
@@ -347,9 +333,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
                 *(int*)b = (int)s;
             }
 
-            std.hz* result = b;
-
-            return result;
+            return b;
         }
 
         public static unsafe std.ig* bvr(std.ig* a)
@@ -367,7 +351,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// Compares exactly _Count wide characters as unsigned 16-bit values and does not stop at a
         /// terminator. Returns -1, 0 or 1, and 0 for a zero count.
         /// </summary>
-        public static unsafe int bwj(char* _First1, char* _First2, uint _Count)
+        public static unsafe int compareWideChars(char* _First1, char* _First2, uint _Count)
         {
             uint v3;
             char* v4;
@@ -403,7 +387,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// terminator, (size + 1) * 2 bytes, so size 3 copies 8 bytes. A long string hands over its
         /// buffer pointer.
         /// </summary>
-        public static unsafe void bwk(std.ee* a, std.ee* _Right)
+        public static unsafe void wstring_moveFrom(std.ee* a, std.ee* _Right)
         {
             uint v2;
             char** v3;
@@ -448,27 +432,27 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
             return brt(a, _Ptr, count);
         }
 
-        public static unsafe int bwr(boost.iostreams.zlib_error* a)
+        public static unsafe int zlib_error_code(boost.iostreams.zlib_error* a)
         {
             return *(int*)((byte*)a + 20);
         }
 
-        public static unsafe void* bww(boost.iostreams.detail.zlib_base* a)
+        public static unsafe void* zlib_base_stream(boost.iostreams.detail.zlib_base* a)
         {
             return *(void**)a;
         }
 
-        public static unsafe uint bwx(boost.iostreams.detail.zlib_base* a)
+        public static unsafe uint zlib_base_crc(boost.iostreams.detail.zlib_base* a)
         {
             return (uint)(*(int*)((byte*)a + 8));
         }
 
-        public static unsafe int bwy(boost.iostreams.detail.zlib_base* a)
+        public static unsafe int zlib_base_totalIn(boost.iostreams.detail.zlib_base* a)
         {
             return *(int*)((byte*)a + 16);
         }
 
-        public static unsafe int bwz(boost.iostreams.detail.zlib_base* a)
+        public static unsafe int zlib_base_totalOut(boost.iostreams.detail.zlib_base* a)
         {
             return *(int*)((byte*)a + 20);
         }
@@ -476,7 +460,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         [return: MarshalAs(UnmanagedType.U1)]
         public static unsafe bool bxf(boost.iostreams.detail.gzip_header* a)
         {
-            return (*(int*)((byte*)a + 68) == 13) ? true : false; //if 13 returns true;
+            return *(int*)((byte*)a + 68) == 13;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -523,29 +507,29 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
             return a;
         }
 
-        public static unsafe boost.iostreams.detail.gzip_footer* bxn(boost.iostreams.detail.gzip_footer* a)
+        public static unsafe boost.iostreams.detail.gzip_footer* gzip_footer_construct(boost.iostreams.detail.gzip_footer* a)
         {
-            bxv(a);
+            gzip_footer_reset(a);
             return a;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool bxo(boost.iostreams.detail.gzip_footer* a)
+        public static unsafe bool gzip_footer_done(boost.iostreams.detail.gzip_footer* a)
         {
             return (*(int*)((byte*)a + 8) == 3);
         }
 
-        public static unsafe uint bxp(boost.iostreams.detail.gzip_footer* a)
+        public static unsafe uint gzip_footer_crc(boost.iostreams.detail.gzip_footer* a)
         {
             return (uint)(*(int*)a);
         }
 
-        public static unsafe uint bxq(boost.iostreams.detail.gzip_footer* a)
+        public static unsafe uint gzip_footer_size(boost.iostreams.detail.gzip_footer* a)
         {
             return (uint)(*(int*)((byte*)a + 4));
         }
 
-        public static unsafe boost.iostreams.detail.gzip_footer* dbu(boost.iostreams.detail.gzip_footer* a, boost.iostreams.detail.gzip_footer* A_0)
+        public static unsafe boost.iostreams.detail.gzip_footer* gzip_footer_copy(boost.iostreams.detail.gzip_footer* a, boost.iostreams.detail.gzip_footer* A_0)
         {
             *(int*)a = *(int*)A_0;
             *(int*)((byte*)a + 4) = *(int*)((byte*)A_0 + 4);
@@ -561,7 +545,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// fourth size byte the state becomes 3 and later bytes are ignored. Example: bytes 78 56
         /// 34 12 give 0x12345678.
         /// </summary>
-        public static unsafe void bxu(boost.iostreams.detail.gzip_footer* a, sbyte c)
+        public static unsafe void gzip_footer_process(boost.iostreams.detail.gzip_footer* a, sbyte c)
         {
             // The byte is widened as unsigned, so 0xF0 adds 0xF0 and not a sign-extended negative
             // value.
@@ -595,10 +579,10 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         }
 
         /// <summary>
-        /// bxu accumulates by addition, so the CRC, the size and the byte index must be zero before
-        /// the first byte. State 1 means the CRC comes next.
+        /// gzip_footer_process accumulates by addition, so the CRC, the size and the byte index must
+        /// be zero before the first byte. State 1 means the CRC comes next.
         /// </summary>
-        public static unsafe void bxv(boost.iostreams.detail.gzip_footer* a)
+        public static unsafe void gzip_footer_reset(boost.iostreams.detail.gzip_footer* a)
         {
             *(int*)((byte*)a + 12) = 0;
             *(int*)((byte*)a + 4) = 0;
@@ -611,20 +595,18 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// must also equal _Errval.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public static unsafe bool byj(std.error_category* a, std.error_code* _Code, int _Errval)
+        public static unsafe bool error_category_equivalent(std.error_category* a, std.error_code* _Code, int _Errval)
         {
             std.error_category* category = (std.error_category*)*(int*)((byte*)_Code + 4);
             return *(int*)((byte*)a + 4) == *(int*)((byte*)category + 4) && *(int*)_Code == _Errval;
         }
 
-        public static unsafe std.error_condition* byl(std.error_category* a, std.error_condition* b, int _Errval)
+        public static unsafe std.error_condition* error_category_makeCondition(std.error_category* a, std.error_condition* b, int _Errval)
         {
             *(int*)b = _Errval;
             *(int*)((byte*)b + 4) = (int)a;
 
-            std.error_condition* result = b;
-
-            return result;
+            return b;
         }
 
         public static void byn()
@@ -634,10 +616,10 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         /// <summary>
         /// Allocates a 56-byte z_stream and stores its pointer at offset 0. No zlib init call is
-        /// made here, and byu frees the block with the same size. The CRC flag and both CRC words
-        /// start at zero.
+        /// made here, and zlib_base_destroy frees the block with the same size. The CRC flag and both
+        /// CRC words start at zero.
         /// </summary>
-        public static unsafe boost.iostreams.detail.zlib_base* byt(boost.iostreams.detail.zlib_base* a)
+        public static unsafe boost.iostreams.detail.zlib_base* zlib_base_construct(boost.iostreams.detail.zlib_base* a)
         {
             z_stream_s* t = (z_stream_s*)@new(56u);
             *(int*)a = (int)t;
@@ -649,7 +631,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
             return a;
         }
 
-        public static unsafe void byu(boost.iostreams.detail.zlib_base* a)
+        public static unsafe void zlib_base_destroy(boost.iostreams.detail.zlib_base* a)
         {
             delete((void*)*(int*)a, 56u);
         }
@@ -660,7 +642,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// 4096. End must not come before begin, or the negative difference becomes a huge unsigned
         /// count.
         /// </summary>
-        public static unsafe void byv(boost.iostreams.detail.zlib_base* a, sbyte** src_begin, sbyte* src_end, sbyte** dest_begin, sbyte* dest_end)
+        public static unsafe void zlib_base_before(boost.iostreams.detail.zlib_base* a, sbyte** src_begin, sbyte* src_end, sbyte** dest_begin, sbyte* dest_end)
         {
             z_stream_s* t = (z_stream_s*)*(int*)a;
             *(int*)t = *(int*)src_begin;
@@ -675,7 +657,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// checksum always covers uncompressed bytes: input consumed while compressing, output
         /// produced while decompressing.
         /// </summary>
-        public static unsafe void byw(boost.iostreams.detail.zlib_base* a, sbyte** src_begin, sbyte** dest_begin, [MarshalAs(UnmanagedType.U1)] bool compress)
+        public static unsafe void zlib_base_after(boost.iostreams.detail.zlib_base* a, sbyte** src_begin, sbyte** dest_begin, [MarshalAs(UnmanagedType.U1)] bool compress)
         {
             z_stream_s* t = (z_stream_s*)*(int*)a;
             uint nCRC, nSize;
@@ -702,7 +684,8 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
                 if (nSize > 0)
                 {
                     // The running CRC at offset 12 continues across calls. Offset 8 keeps a copy
-                    // that byz does not clear, so the last value can still be read after a reset.
+                    // that zlib_base_reset does not clear, so the last value can still be read after a
+                    // reset.
                     nCRC = crc32(*((uint*)a + 3), p_T, nSize);
                     *((int*)a + 3) = (int)nCRC;
                     *((int*)a + 2) = (int)nCRC;
@@ -716,22 +699,22 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
             *dest_begin = f_T;
         }
 
-        public static unsafe int byx(boost.iostreams.detail.zlib_base* a, int flush)
+        public static unsafe int zlib_base_deflate(boost.iostreams.detail.zlib_base* a, int flush)
         {
             return deflate((z_stream_s*)*(int*)a, flush);
         }
 
-        public static unsafe int byy(boost.iostreams.detail.zlib_base* a, int flush)
+        public static unsafe int zlib_base_inflate(boost.iostreams.detail.zlib_base* a, int flush)
         {
             return inflate((z_stream_s*)*(int*)a, flush);
         }
 
         /// <summary>
         /// With realloc true, the stream is reset so it can run again. With false, it is ended,
-        /// which releases zlib's internal state but not the 56-byte block; byu frees that. In both
-        /// cases the running CRC restarts at zero.
+        /// which releases zlib's internal state but not the 56-byte block; zlib_base_destroy frees
+        /// that. In both cases the running CRC restarts at zero.
         /// </summary>
-        public static unsafe void byz(boost.iostreams.detail.zlib_base* a, [MarshalAs(UnmanagedType.U1)] bool compress, [MarshalAs(UnmanagedType.U1)] bool realloc)
+        public static unsafe void zlib_base_reset(boost.iostreams.detail.zlib_base* a, [MarshalAs(UnmanagedType.U1)] bool compress, [MarshalAs(UnmanagedType.U1)] bool realloc)
         {
             z_stream_s* t = (z_stream_s*)*(int*)a;
             if (realloc)
@@ -873,8 +856,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static int cbq(int c)
         {
-            int result = c;
-            return result;
+            return c;
         }
 
         public static unsafe boost.iostreams.ka* cbm(boost.iostreams.ka* a, boost.iostreams.zlib_params* p, int buffer_size)
@@ -885,32 +867,26 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static unsafe boost.iostreams.ka* cbt(boost.iostreams.ka* t, void* __unnamed001)
         {
-            boost.iostreams.ka* result = t;
-            return result;
+            return t;
         }
 
         public static unsafe boost.iostreams.kb* cbu(boost.iostreams.kb* t, void* __unnamed001)
         {
-            boost.iostreams.kb* result = t;
-            return result;
+            return t;
         }
 
         public static unsafe boost.iostreams.detail.iz* cbz(boost.iostreams.detail.iz* a, boost.iv* t)
         {
             *(int*)a = (int)t;
 
-            boost.iostreams.detail.iz* result = a;
-
-            return result;
+            return a;
         }
 
         public static unsafe boost.iostreams.detail.iy* cca(boost.iostreams.detail.iy* a, boost.iu* t)
         {
             *(int*)a = (int)t;
 
-            boost.iostreams.detail.iy* result = a;
-
-            return result;
+            return a;
         }
 
         public static unsafe void ccd(boost.iostreams.detail.lb* a)
@@ -935,7 +911,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static unsafe void ccg(boost.detail.lc* a)
         {
-            cct((boost.iostreams.detail.jf.chain_impl*)*(int*)((byte*)a + 12));
+            chain_impl_delete((boost.iostreams.detail.jf.chain_impl*)*(int*)((byte*)a + 12));
         }
 
         public static unsafe boost.iostreams.detail.lb* ccj(boost.iostreams.detail.lb* a, int buffer_size)
@@ -957,23 +933,18 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static unsafe boost.iostreams.detail.kz* ccq(boost.iostreams.detail.kz* t, void* __unnamed001)
         {
-            boost.iostreams.detail.kz* result = t;
-            return result;
+            return t;
         }
 
         /// <summary>
         /// A null chain_impl does nothing. Otherwise cdh runs on it and its 48-byte block is freed.
         /// </summary>
-        public static unsafe void cct(boost.iostreams.detail.jf.chain_impl* x)
+        public static unsafe void chain_impl_delete(boost.iostreams.detail.jf.chain_impl* x)
         {
-            boost.iostreams.detail.jf.chain_impl* ptr = (boost.iostreams.detail.jf.chain_impl*)x;
             if (x != null)
             {
-                cdh(ptr);
-                if ((1 & 1) != 0)
-                {
-                    delete(ptr, 48u);
-                }
+                cdh(x);
+                delete(x, 48u);
             }
         }
 
@@ -994,12 +965,8 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
 
         public static unsafe std.jh* cdi(std.kv* a, std.jh* b)
         {
-            std.jh* result;
-            std.kw* tmp = (std.kw*)*(int*)a;
-            *(int*)b = (int)tmp;
-            result = b;
-
-            return result;
+            *(int*)b = *(int*)a;
+            return b;
         }
 
         public static unsafe void cdp(boost.iostreams.detail.ku* a)
@@ -1080,8 +1047,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         public static unsafe long ceo(boost.iostreams.ka* t)
         {
             cji(t);
-            long result = 128;
-            return result;
+            return 128;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -1108,8 +1074,7 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         public static unsafe std.ek* cez(boost.iostreams.detail.lo* a, std.ek* b, long off, int way, int which)
         {
             civ(a, b, off, way, which);
-            std.ek* c = b;
-            return c;
+            return b;
         }
 
         public static unsafe void cfc(boost.iostreams.detail.lo* a, boost.iostreams.detail.ku* next)
@@ -1135,11 +1100,8 @@ namespace SetupDll_VS2019_Qt.Tormera_Tech.MelnoRio
         /// </summary>
         public static unsafe void cfe(boost.iostreams.detail.lo* a)
         {
-            sbyte* f = (sbyte*)*(int*)((byte*)a + 80);
-            sbyte* e = (sbyte*)*(int*)((byte*)a + 80);
-            sbyte* d = (sbyte*)*(int*)((byte*)a + 80);
-
-            czc((std.es*)a, d, e, f);
+            sbyte* start = (sbyte*)*(int*)((byte*)a + 80);
+            czc((std.es*)a, start, start, start);
         }
 
         /// <summary>
