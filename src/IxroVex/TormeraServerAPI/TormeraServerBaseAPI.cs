@@ -486,7 +486,7 @@ namespace IxroVex.TormeraServerAPI
 
                     // Prepare the request
                     HttpWebRequest request = WebRequest.Create(requestUrl) as HttpWebRequest;
-                    /// Add signature-authentification-header
+                    // Add signature-authentification-header
                     TormeraViewsSignature viewsSignature = new TormeraViewsSignature(requestUrl.AbsoluteUri);
                     request.Headers = viewsSignature.GetAuthentificationHeader();
                     request.Headers.Add("Cache-Control", "no-cache");
@@ -609,8 +609,7 @@ namespace IxroVex.TormeraServerAPI
                         }
                     }
 
-                    var ms3 = (int)s.ElapsedMilliseconds;
-                    profileLogger.InfoFormat(String.Format("TormeraServerAPI.Request      completed:\t{0,5}\t{1}", ms3, requestUrl));
+                    profileLogger.InfoFormat(String.Format("TormeraServerAPI.Request      completed:\t{0,5}\t{1}", (int)s.ElapsedMilliseconds, requestUrl));
                 }
                 catch (Exception ex)
                 {
@@ -669,7 +668,7 @@ namespace IxroVex.TormeraServerAPI
 
                 // Prepare the request
                 HttpWebRequest request = WebRequest.Create(requestUrl) as HttpWebRequest;
-                /// Add signature-authentification-header
+                // Add signature-authentification-header
                 TormeraViewsSignature viewsSignature = new TormeraViewsSignature(requestUrl.AbsoluteUri);
                 request.Headers = viewsSignature.GetAuthentificationHeader();
                 request.Headers.Add("Cache-Control", "no-cache");
@@ -767,8 +766,7 @@ namespace IxroVex.TormeraServerAPI
                     }
                 }
 
-                var ms3 = (int)s.ElapsedMilliseconds;
-                profileLogger.InfoFormat(String.Format("TormeraServerAPI.RequestAsync completed:\t{0,5}\t{1}", ms3, requestUrl));
+                profileLogger.InfoFormat(String.Format("TormeraServerAPI.RequestAsync completed:\t{0,5}\t{1}", (int)s.ElapsedMilliseconds, requestUrl));
             }
             catch (Exception ex)
             {
