@@ -302,42 +302,42 @@ internal partial class Module1 {
 	internal unsafe static bool IsFatalLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		return GetWrapperFromHandle((q*)log).IsFatalEnabled();
+		return GetWrapperFromHandle((WrapperHandle*)log).IsFatalEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsErrorLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		return GetWrapperFromHandle((q*)log).IsErrorEnabled();
+		return GetWrapperFromHandle((WrapperHandle*)log).IsErrorEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsWarnLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		return GetWrapperFromHandle((q*)log).IsWarnEnabled();
+		return GetWrapperFromHandle((WrapperHandle*)log).IsWarnEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsInfoLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		return GetWrapperFromHandle((q*)log).IsInfoEnabled();
+		return GetWrapperFromHandle((WrapperHandle*)log).IsInfoEnabled();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsDebugLogEnabled(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log)
 	{
-		return GetWrapperFromHandle((q*)log).IsDebugEnabled();
+		return GetWrapperFromHandle((WrapperHandle*)log).IsDebugEnabled();
 	}
 
 	internal unsafe static void LogFatal(
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		// The ATL buffer is copied into a managed string here, so the native string may be
 		// destroyed as soon as this call returns.
 		string message = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
@@ -348,7 +348,7 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		string message = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		wrapper.Error(message);
 	}
@@ -357,7 +357,7 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		string message = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		wrapper.Warn(message);
 	}
@@ -366,7 +366,7 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		string message = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		wrapper.Info(message);
 	}
@@ -375,7 +375,7 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		string message = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		wrapper.Debug(message);
 	}
@@ -384,7 +384,7 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		string text = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		// Detail and Verbose have no level of their own in log4net, so they are sent at Debug
 		// level with a text prefix. Log filters that work by level cannot tell them apart from
@@ -397,7 +397,7 @@ internal partial class Module1 {
 		BelsaTra.BaseServices.log4NetNativeWrapper.Log* log,
 		ATL.AtlBlockE8* msg)
 	{
-		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((q*)log);
+		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper = GetWrapperFromHandle((WrapperHandle*)log);
 		string text = new string(GetAtlStringBuffer((ATL.AtlBlockF8*)msg));
 		string message = System.String.Concat("|Verbose| ", text);
 		wrapper.Debug(message);
@@ -405,7 +405,7 @@ internal partial class Module1 {
 
 	[SecuritySafeCritical]
 	internal unsafe static BelsaTra.BaseServicesNet.Log4NetWrapper GetWrapperFromHandle(
-		q* handle)
+		WrapperHandle* handle)
 	{
 		// The handle points at a 64-bit slot that holds a GCHandle value produced by
 		// AllocWrapperHandle. If that slot is zero or stale, GCHandle.FromIntPtr throws.
@@ -419,8 +419,8 @@ internal partial class Module1 {
 
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
-	internal unsafe static q* SetWrapperHandle(
-		q* handle,
+	internal unsafe static WrapperHandle* SetWrapperHandle(
+		WrapperHandle* handle,
 		BelsaTra.BaseServicesNet.Log4NetWrapper wrapper)
 	{
 		IntPtr pointer = new IntPtr(*(long*)handle);
@@ -434,7 +434,7 @@ internal partial class Module1 {
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static void FreeWrapperHandle(
-		q* handle)
+		WrapperHandle* handle)
 	{
 		IntPtr pointer = new IntPtr(*(long*)handle);
 		GCHandle gcHandle = GCHandle.FromIntPtr(pointer);
@@ -446,8 +446,8 @@ internal partial class Module1 {
 
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static q* AllocWrapperHandle(
-		q* handle)
+	internal unsafe static WrapperHandle* AllocWrapperHandle(
+		WrapperHandle* handle)
 	{
 		// The handle starts with a null target, and a wrapper must be attached with
 		// SetWrapperHandle before any Log* call.
@@ -469,7 +469,7 @@ internal partial class Module1 {
 				// The GC handle must be freed before the 8-byte Impl block is deleted, because
 				// FreeWrapperHandle reads the handle value stored inside that block and then
 				// zeroes it.
-				FreeWrapperHandle((q*)impl);
+				FreeWrapperHandle((WrapperHandle*)impl);
 				// The size passed here is 8 bytes, which is exactly the one 64-bit slot that holds
 				// the GC handle value.
 				delete(impl, 8ul);
@@ -766,7 +766,7 @@ internal partial class Module1 {
 	internal unsafe static void FailAppDomainInit(
 		b.LanguageSupport* support)
 	{
-		SetLoadError((u*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetLoadError((ErrorHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		hs();
 	}
 
@@ -775,7 +775,7 @@ internal partial class Module1 {
 	internal unsafe static void FailUnloadRegistration(
 		b.LanguageSupport* support)
 	{
-		SetLoadError((u*)support, "The C++ module failed to load during registration for the unload events.\n");
+		SetLoadError((ErrorHandle*)support, "The C++ module failed to load during registration for the unload events.\n");
 		AddUninitializeHandler(new EventHandler(OnDomainUnload));
 	}
 
@@ -852,7 +852,7 @@ internal partial class Module1 {
 	internal unsafe static b.LanguageSupport* CreateLanguageSupportHandle(
 		b.LanguageSupport* support)
 	{
-		AllocErrorHandle((u*)support);
+		AllocErrorHandle((ErrorHandle*)support);
 		return support;
 	}
 
@@ -860,7 +860,7 @@ internal partial class Module1 {
 	internal unsafe static void FreeLanguageSupportHandle(
 		b.LanguageSupport* support)
 	{
-		FreeErrorHandle((u*)support);
+		FreeErrorHandle((ErrorHandle*)support);
 	}
 
 	[SecurityCritical]
@@ -875,7 +875,7 @@ internal partial class Module1 {
 		{
 			// A generic message is stored first so that a failure anywhere in ih has some text to
 			// report.
-			SetLoadError((u*)support, "The C++ module failed to load.\n");
+			SetLoadError((ErrorHandle*)support, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			// The increment sits in an empty try with a finally so that a thread abort cannot fall
 			// between the increment and setting counted. This keeps the count and its undo in
@@ -891,19 +891,19 @@ internal partial class Module1 {
 			CleanupFailedLoad(support, e);
 			// The error message was set at the start, so this message reflects the last stage
 			// reached. If a later step replaced the text, the replacement is what the caller sees.
-			ThrowLoadFailure(GetLoadError((u*)support), e);
+			ThrowLoadFailure(GetLoadError((ErrorHandle*)support), e);
 		}
 		catch
 		{
 			if (counted)
 			CleanupFailedLoad(support, null);
-			ThrowLoadFailure(GetLoadError((u*)support), null);
+			ThrowLoadFailure(GetLoadError((ErrorHandle*)support), null);
 		}
 	}
 
 	[SecuritySafeCritical]
 	internal unsafe static string GetLoadError(
-		u* handle)
+		ErrorHandle* handle)
 	{
 		IntPtr pointer = new IntPtr(*(long*)handle);
 		GCHandle gcHandle = GCHandle.FromIntPtr(pointer);
@@ -913,8 +913,8 @@ internal partial class Module1 {
 
 	[SecurityCritical]
 	[global::System.Diagnostics.DebuggerStepThrough]
-	internal unsafe static u* SetLoadError(
-		u* handle,
+	internal unsafe static ErrorHandle* SetLoadError(
+		ErrorHandle* handle,
 		string message)
 	{
 		IntPtr pointer = new IntPtr(*(long*)handle);
@@ -926,7 +926,7 @@ internal partial class Module1 {
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static void FreeErrorHandle(
-		u* handle)
+		ErrorHandle* handle)
 	{
 		IntPtr pointer = new IntPtr(*(long*)handle);
 		GCHandle gcHandle = GCHandle.FromIntPtr(pointer);
@@ -936,8 +936,8 @@ internal partial class Module1 {
 
 	[global::System.Diagnostics.DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static u* AllocErrorHandle(
-		u* handle)
+	internal unsafe static ErrorHandle* AllocErrorHandle(
+		ErrorHandle* handle)
 	{
 		IntPtr pointer = GCHandle.ToIntPtr(GCHandle.Alloc(null));
 		*(long*)handle = (long)pointer;
